@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Windows;
+using System.Windows.Forms;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -154,11 +154,10 @@ namespace ClassLibrary1
             mqtt_conectado = false;
 
             Terminar = true;
-            // The thread is created but never started here, so task_mqtt does not run from this
-            // path.
             Thread thrdA = new Thread(new ThreadStart(task_mqtt));
             thrdA.IsBackground = true;
             thrdA.Priority = ThreadPriority.Highest;
+            thrdA.Start();
             Terminar = true;
 
             if (vci_mqtt_load())
@@ -421,8 +420,14 @@ namespace ClassLibrary1
 
 
 
+        private static readonly object logLock = new object();
+
         public static void Debug_file(string str_func, string msg)
         {
+            lock (logLock)
+            {
+                File.AppendAllText(logg, str_func + msg + Environment.NewLine);
+            }
         }
 
 

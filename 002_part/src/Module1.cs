@@ -3,8 +3,10 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 internal partial class Module1 {
+    internal static bool th_escape;
+
     [STAThread]
-    internal static int main() {
+    internal static int Main() {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new CppCLRWinFormsProject.Form1());
@@ -40,6 +42,15 @@ internal partial class Module1 {
       IntPtr chars = Marshal.StringToHGlobalAnsi(s);
       asm(os, (sbyte*) chars.ToPointer());
       Marshal.FreeHGlobal(chars);
+    }
+
+    // Assigns the native string: copies the characters and their terminating zero into storage
+    // that os holds, so they outlive the caller's buffer.
+    internal static unsafe void asm(std.cf* os, sbyte* chars)
+    {
+      int size = Module1.strlength(chars) + 1;
+      os->chars = (sbyte*) Marshal.AllocHGlobal(size).ToPointer();
+      Buffer.MemoryCopy(chars, os->chars, size, size);
     }
 
     internal static unsafe bool _PassThruSetProgrammingVoltage(sbyte* str)
@@ -146,3 +157,12 @@ internal partial class Module1 {
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
     internal static extern void abort();
   }
+
+namespace std
+{
+  // The native string that MarshalString fills.
+  internal unsafe struct cf
+  {
+    internal sbyte* chars;
+  }
+}
