@@ -10,11 +10,10 @@ set -e
 mkdir -p "$1/certs"
 certs=$(cd "$1/certs" && pwd)
 cd "$certs"
-pids=/tmp/vci-stubs.pids
-if [ -f $pids ]; then
-  for pid in $(cat $pids); do kill -- -"$pid" 2>/dev/null || true; done
-  rm -f $pids
-fi
+broker='mosquitto -c /tmp/vci-broker/mosquitto.conf'
+pkill -f 'mosquitto_sub .*-t vcitx/' || true
+pkill -f "^$broker" || true
+while pgrep -f "^$broker" >/dev/null; do sleep 0.1; done
 
 openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=vci-test-ca -keyout ca.key -out root.pem 2>/dev/null
 sign() {
@@ -40,13 +39,11 @@ keyfile /tmp/vci-broker/server.key
 require_certificate true
 allow_anonymous true
 CONF
-setsid mosquitto -c /tmp/vci-broker/mosquitto.conf >/dev/null 2>&1 &
-echo $! >> $pids
+$broker >/dev/null 2>&1 &
 tls="-h mqtt-broker.example -p 8883 --cafile $certs/root.pem --cert $certs/client.crt --key $certs/client.key"
 for i in $(seq 50); do
   mosquitto_pub $tls -t ping -m up 2>/dev/null && break
   [ "$i" = 50 ] && echo "broker did not start" >&2 && exit 1
   sleep 0.2
 done
-setsid bash -c "mosquitto_sub $tls -v -t vcitx/ | mosquitto_pub $tls -t vcirx/ -l" >/dev/null 2>&1 &
-echo $! >> $pids
+mosquitto_sub $tls -v -t vcitx/ 2>/dev/null | mosquitto_pub $tls -t vcirx/ -l >/dev/null 2>&1 &
