@@ -93,7 +93,7 @@ namespace ClassLibrary1
 
             if (vciRxStr.Count > 0)
             {
-                rx_str = vciRxStr.Dequeue();
+                lock (vciRxStr) rx_str = vciRxStr.Dequeue();
                 rx_str += "\0";
 
                 return rx_str;
@@ -122,7 +122,7 @@ namespace ClassLibrary1
                 // timeout note goes to vciRmsg only.
                 if (t_count > timeout)
                 {
-                    vciRmsg.Enqueue("Error: Tmeout");
+                    lock (vciRmsg) vciRmsg.Enqueue("Error: Tmeout");
                     return str;
                 }
                 Thread.Sleep(1);    // espear a resposta
@@ -131,7 +131,7 @@ namespace ClassLibrary1
 
             // Takes the oldest queued reply, which may be a late answer to an earlier request
             // rather than to this one.
-            str = vciRxStr.Dequeue();
+            lock (vciRxStr) str = vciRxStr.Dequeue();
 
             return str;
 
@@ -145,8 +145,8 @@ namespace ClassLibrary1
         /// </summary>
         public static string Sendserial(string str)
         {
-            vciRmsg.Clear();
-            vciRxStr.Clear();
+            lock (vciRmsg) vciRmsg.Clear();
+            lock (vciRxStr) vciRxStr.Clear();
 
             str_global = str;
 
@@ -171,7 +171,7 @@ namespace ClassLibrary1
                 str = "{Error: Connecte Server}";
             }
 
-            vciRmsg.Clear();
+            lock (vciRmsg) vciRmsg.Clear();
 
             Debug_file("ATPVCI - Start", "");
 
@@ -192,9 +192,12 @@ namespace ClassLibrary1
 
             while (Terminar == true)
             {
-                if (vciRmsg.Count > 0)
+                lock (vciRmsg)
                 {
-                    vciRmsg.Dequeue();
+                    if (vciRmsg.Count > 0)
+                    {
+                        vciRmsg.Dequeue();
+                    }
                 }
 
                 if (count++ > 1000)
@@ -257,7 +260,8 @@ namespace ClassLibrary1
 
         /// <summary>
         /// Runs on the client's receive thread while callers dequeue from other threads;
-        /// Queue&lt;T&gt; has no locking of its own.
+        /// Queue&lt;T&gt; has no locking of its own, so every Enqueue, Dequeue and Clear on vciRxStr
+        /// locks it.
         /// </summary>
         public static void client_MqttMsgPublishReceived(object sender, MqttMsgPublishEventArgs e)
         {
@@ -265,7 +269,7 @@ namespace ClassLibrary1
 
             if (rx_msg != null)
             {
-                vciRxStr.Enqueue(rx_msg);
+                lock (vciRxStr) vciRxStr.Enqueue(rx_msg);
                 Debug_file("RX:", rx_msg);
             }
         }
@@ -337,6 +341,7 @@ namespace ClassLibrary1
                 X509Certificate2 cert = new X509Certificate2(path4, "");
                 X509Certificate caCert = X509Certificate.CreateFromCertFile("./certs/root.pem");
 
+                if (client != null && client.IsConnected) client.Disconnect();
                 client = new MqttClient(IotEndpoint, BrokerPort, true, caCert, cert, MqttSslProtocols.TLSv1_2);
                 client.MqttMsgPublishReceived += client_MqttMsgPublishReceived;
 
