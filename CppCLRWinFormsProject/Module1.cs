@@ -36,17 +36,17 @@ internal partial class Module1 {
       return a + b;
     }
 
-    internal static unsafe void MarshalString(string s, std.cf* os)
+    internal static unsafe void MarshalString(string s, std.basic_string* os)
     {
-      // The ANSI copy lives in unmanaged memory and is freed only after asm has used it.
+      // The ANSI copy lives in unmanaged memory and is freed only after assign has used it.
       IntPtr chars = Marshal.StringToHGlobalAnsi(s);
-      asm(os, (sbyte*) chars.ToPointer());
+      assign(os, (sbyte*) chars.ToPointer());
       Marshal.FreeHGlobal(chars);
     }
 
     // Assigns the native string: copies the characters and their terminating zero into storage
     // that os holds, so they outlive the caller's buffer.
-    internal static unsafe void asm(std.cf* os, sbyte* chars)
+    internal static unsafe void assign(std.basic_string* os, sbyte* chars)
     {
       int size = Module1.strlength(chars) + 1;
       os->chars = (sbyte*) Marshal.AllocHGlobal(size).ToPointer();
@@ -161,7 +161,7 @@ internal partial class Module1 {
 namespace std
 {
   // The native string that MarshalString fills.
-  internal unsafe struct cf
+  internal unsafe struct basic_string
   {
     internal sbyte* chars;
   }

@@ -7,9 +7,9 @@ public unsafe class Module1Tests
     [Fact]
     public void MarshalStringKeepsItsCopyAfterTheAnsiBufferIsFreed()
     {
-        std.cf cf = new std.cf();
-        Module1.MarshalString("ABC", &cf);
-        Assert.Equal("ABC", new string(cf.chars));
+        std.basic_string os = new std.basic_string();
+        Module1.MarshalString("ABC", &os);
+        Assert.Equal("ABC", new string(os.chars));
     }
 
     [Fact]
