@@ -74,9 +74,7 @@ namespace ClassLibrary1
 
         public static string SendFrame(string str)
         {
-            
-            bool flag = pub_sendmsg(str);
-            if (flag) return "1";
+            if (pub_sendmsg(str)) return "1";
 
             return "0";
         }
@@ -310,27 +308,27 @@ namespace ClassLibrary1
         /// </summary>
         public static bool vci_mqtt_load()
         {
-            string path4 = "./certs/cert.pfx";
+            string certPath = "./certs/cert.pfx";
 
 
-            string path2 = "./certs/root.pem";
+            string caPath = "./certs/root.pem";
 
 
             if (System.IO.Directory.Exists("./certs") == false)
             {
-                MessageBox.Show("PATH não exite !!!", path4);
+                MessageBox.Show("PATH não exite !!!", certPath);
                 return false;
             }
 
-            if (System.IO.File.Exists(path2) == false)
+            if (System.IO.File.Exists(caPath) == false)
             {
-                MessageBox.Show("ERROR: PATH", path2);
+                MessageBox.Show("ERROR: PATH", caPath);
                 return false;
             }
 
-            if (System.IO.File.Exists(path4) == false)
+            if (System.IO.File.Exists(certPath) == false)
             {
-                MessageBox.Show("ERROR: PATH", path4);
+                MessageBox.Show("ERROR: PATH", certPath);
                 return false;
             }
 
@@ -338,8 +336,8 @@ namespace ClassLibrary1
             try
             {
                 // The .pfx is opened with an empty password, so the file must accept one.
-                X509Certificate2 cert = new X509Certificate2(path4, "");
-                X509Certificate caCert = X509Certificate.CreateFromCertFile("./certs/root.pem");
+                X509Certificate2 cert = new X509Certificate2(certPath, "");
+                X509Certificate caCert = X509Certificate.CreateFromCertFile(caPath);
 
                 if (client != null && client.IsConnected) client.Disconnect();
                 client = new MqttClient(IotEndpoint, BrokerPort, true, caCert, cert, MqttSslProtocols.TLSv1_2);
