@@ -92,18 +92,18 @@ internal partial class Module1 {
     {
       int num = 0;
       // Counts bytes up to the terminating zero; the pointer must not be null.
-      if ((int) *str != 0)
+      if (*str != 0)
       {
         do
           ;
-        while ((int) *(str + ++num) != 0);
+        while (*(str + ++num) != 0);
       }
       return num;
     }
 
     internal static int getHexDigit(sbyte str)
     {
-      switch ((int) str)
+      switch (str)
       {
         case 48:
           return 0;
